@@ -49,5 +49,5 @@ public sealed class TokenUsage
     /// <summary>
     /// The two values are read separately, so a concurrent Add may land between them.
     /// </summary>
-    public (long Input, long Output) Snapshot() => (InputTokens, OutputTokens);
+    public (long InputTokens, long OutputTokens) Snapshot() => (InputTokens, OutputTokens);
 }

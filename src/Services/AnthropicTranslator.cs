@@ -13,11 +13,13 @@ namespace AiSrt.Services;
 /// </summary>
 public sealed class AnthropicTranslator : TranslatorBase
 {
+    private readonly string _baseUrl;
     private readonly double _temperature;
     private readonly int _maxTokens;
 
     public AnthropicTranslator(
         HttpClient httpClient,
+        string? baseUrl,
         string model,
         double temperature,
         int maxTokens,
@@ -27,17 +29,18 @@ public sealed class AnthropicTranslator : TranslatorBase
         ILogger logger)
         : base(httpClient, model, maxRetries, systemPromptTemplate, userInstructionPromptTemplate, logger)
     {
+        _baseUrl = (string.IsNullOrWhiteSpace(baseUrl) ? "https://api.anthropic.com/v1" : baseUrl).TrimEnd('/');
         _temperature = temperature;
         _maxTokens = maxTokens;
     }
 
     public override string ProviderName => "Anthropic";
-    protected override string ChatUri => "https://api.anthropic.com/v1/messages";
+    protected override string ChatUri => _baseUrl + "/messages";
     /// <summary>
     /// The model id is escaped as one path segment, so a name with a slash or space cannot change
     /// the request path.
     /// </summary>
-    private string ModelUri => "https://api.anthropic.com/v1/models/" + Uri.EscapeDataString(Model);
+    private string ModelUri => _baseUrl + "/models/" + Uri.EscapeDataString(Model);
 
     protected override JsonObject BuildRequestBody(string systemPrompt, string userPrompt)
         => BuildBody(systemPrompt, JsonValue.Create(userPrompt)!);
@@ -81,7 +84,7 @@ public sealed class AnthropicTranslator : TranslatorBase
         ["temperature"] = _temperature,
     };
 
-    protected override (long Input, long Output)? ExtractUsage(JsonElement root)
+    protected override (long PromptTokens, long CompletionTokens)? ExtractUsage(JsonElement root)
     {
         // Token counts are summed as longs; a missing usage object yields null rather than a zero
         // pair, so callers can tell "not reported" from "nothing used".

@@ -8,13 +8,14 @@ public sealed class OpenAiTranslator : OpenAiCompatibleTranslator
 {
     public OpenAiTranslator(
         HttpClient httpClient,
+        string? baseUrl,
         string model,
         double? temperature,
         int maxRetries,
         string systemPromptTemplate,
         string userInstructionPromptTemplate,
         ILogger logger)
-        : base(httpClient, "https://api.openai.com/v1", model, temperature, maxRetries,
+        : base(httpClient, string.IsNullOrWhiteSpace(baseUrl) ? "https://api.openai.com/v1" : baseUrl, model, temperature, maxRetries,
             systemPromptTemplate, userInstructionPromptTemplate, logger)
     {
     }

@@ -1,4 +1,4 @@
-using AiSrt.Resources;
+using AiSrt.Models;
 
 namespace AiSrt.Services;
 

@@ -5,7 +5,7 @@ namespace AiSrt.Services;
 /// <summary>
 /// Runs one preflight per process per provider/model. The result is reused
 /// if the same translator is built again, but never cached after a transient
-/// rate-limit, timeout, connection, or server failure.
+/// rate-limit, unreachable-server, or server failure.
 /// </summary>
 internal static class ProviderPreflight
 {
@@ -40,7 +40,7 @@ internal static class ProviderPreflight
         {
             // These failures may clear on a retry, so they are rethrown without being stored, and
             // the next build runs the preflight again.
-            bool transient = ex.Kind is TranslationErrorKind.RateLimit or TranslationErrorKind.Timeout or TranslationErrorKind.Connection or TranslationErrorKind.ServerError;
+            bool transient = ex.Kind is TranslationErrorKind.RateLimited or TranslationErrorKind.Unreachable or TranslationErrorKind.Server;
             if (!transient)
             {
                 PreflightResults[key] = ex;

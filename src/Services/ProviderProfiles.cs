@@ -2,14 +2,6 @@ using Microsoft.Extensions.Configuration;
 
 namespace AiSrt.Services;
 
-/// <summary>Authentication style used by a compatible hosted profile.</summary>
-public enum ProfileAuth
-{
-    Bearer,
-    ApiKeyHeader,
-    None,
-}
-
 /// <summary>
 /// Resolved OpenAI-compatible profile. The chat-completions translator and
 /// every preset share this one format. Azure OpenAI is accepted when its full

@@ -1,5 +1,5 @@
 using System;
-using AiSrt.Resources;
+using AiSrt.Models;
 
 namespace AiSrt.Services;
 

@@ -52,7 +52,7 @@ public class TranslationService
         // Stackable comes from the input file name. A non-stackable name always writes to the
         // normal translation path, even over another track's translation, which is moved to the
         // backup.
-        var stackingPossible = SubtitleFileNames.SplitLanguageSuffix(inputFilePath).Stackable;
+        var stackingPossible = SubtitleFileNames.SplitLanguageSuffix(inputFilePath).Labelled;
 
         var outputFilePath = SubtitleFileNames.TranslationPath(inputFilePath, targetLang, ".srt");
         var conflictingName = Path.GetFileName(outputFilePath);

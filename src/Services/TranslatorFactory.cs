@@ -319,7 +319,7 @@ public static class TranslatorFactory
         var httpClient = CreateHttpClient(configuration, logger, "OpenAI:RequestTimeoutMinutes", fallbackMinutes: 10, client =>
             client.DefaultRequestHeaders.Add("Authorization", $"Bearer {apiKey}"));
 
-        var translator = new OpenAiTranslator(httpClient, model, temperature, maxRetries, systemPromptTemplate, userInstructionPromptTemplate, logger);
+        var translator = new OpenAiTranslator(httpClient, configuration["OpenAI:BaseUrl"], model, temperature, maxRetries, systemPromptTemplate, userInstructionPromptTemplate, logger);
         logger.LogInformation("Using OpenAI with model {Model}", model);
         return new TranslatorSetup(httpClient, translator, configuration.GetInt("OpenAI:BatchSize", batchSize), maxLineLength);
     }
@@ -351,7 +351,7 @@ public static class TranslatorFactory
             client.DefaultRequestHeaders.Add("anthropic-version", "2023-06-01");
         });
 
-        var translator = new AnthropicTranslator(httpClient, model, temperature, maxTokens, maxRetries, systemPromptTemplate, userInstructionPromptTemplate, logger);
+        var translator = new AnthropicTranslator(httpClient, configuration["Anthropic:BaseUrl"], model, temperature, maxTokens, maxRetries, systemPromptTemplate, userInstructionPromptTemplate, logger);
         logger.LogInformation("Using Anthropic with model {Model}", model);
         return new TranslatorSetup(httpClient, translator, configuration.GetInt("Anthropic:BatchSize", batchSize), maxLineLength);
     }

@@ -91,7 +91,7 @@ public sealed class VisionOcrService : ISubtitleOcrEngine, IDisposable
                 .Build();
         }
 
-        TranslatorSetup setup = TranslatorFactory.Create(provider, configuration, _logger, requireCacheDirectory: false)
+        TranslatorSetup setup = TranslatorFactory.Create(provider, configuration, _logger, biblical: false)
             ?? throw new InvalidOperationException(
                 $"The vision OCR backend '{provider}' could not be set up (see above).");
         // A setup that can't read images or fails the preflight is disposed here, because it is

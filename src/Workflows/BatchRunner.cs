@@ -68,7 +68,7 @@ public sealed class BatchRunner : IDisposable
             {
                 var exit = await _media.ListStreamsAsync(files[i], ct);
                 report.Add(new FileOutcome(files[i], "list streams",
-                    exit == 0 ? OutcomeStatus.Success : OutcomeStatus.Failed));
+                    exit == 0 ? OutcomeStatus.Done : OutcomeStatus.Failed));
                 continue;
             }
 
@@ -236,7 +236,7 @@ public sealed class BatchRunner : IDisposable
             _logger.LogError(ex, "{File} failed", Path.GetFileName(file));
             // This single "process" outcome replaces whatever outcomes the file would have
             // produced before it threw.
-            return [new FileOutcome(file, "process", OutcomeStatus.Failed, Reason: ex.Message)];
+            return [new FileOutcome(file, "process", OutcomeStatus.Failed, Detail: ex.Message)];
         }
     }
 
@@ -256,7 +256,7 @@ public sealed class BatchRunner : IDisposable
         {
             outcomes.Add(new FileOutcome(
                 file, "translate to " + named, OutcomeStatus.Skipped,
-                Reason: "already in " + named));
+                Detail: "already in " + named));
 
             // Matching goes through LanguageHelper.AreSame rather than string equality, so targets
             // that AreSame treats as one language are all dropped together.
@@ -271,7 +271,7 @@ public sealed class BatchRunner : IDisposable
         }
 
         var kind = InputFileClassifier.Classify(file);
-        var isSubtitle = kind is InputFileKind.Subrip or InputFileKind.ConvertibleSubtitle;
+        var isSubtitle = kind is InputFileKind.Srt or InputFileKind.ConvertibleSubtitle;
 
         // --extract / --transcribe work on media by definition: they write subtitle
         // files by stripping or transcribing a video, so feeding them a subtitle is a
@@ -287,7 +287,7 @@ public sealed class BatchRunner : IDisposable
 
                 return [new FileOutcome(file, "media",
                     fromScan ? OutcomeStatus.Skipped : OutcomeStatus.Failed,
-                    Reason: "not a video")];
+                    Detail: "not a video")];
             }
 
             // Extract and transcribe receive _plan.TranslateTo, not the trimmed target list; the
@@ -314,7 +314,7 @@ public sealed class BatchRunner : IDisposable
             {
                 return [new FileOutcome(
                     file, "translate", OutcomeStatus.Skipped,
-                    Reason: "not a text subtitle")];
+                    Detail: "not a text subtitle")];
             }
 
             Console.Error.WriteLine(
@@ -327,11 +327,11 @@ public sealed class BatchRunner : IDisposable
                 "AiSrt does that for a PGS track still inside a video (--extract), not for a subtitle file on its own.");
             return [new FileOutcome(
                 file, "translate", OutcomeStatus.Failed,
-                Reason: "not a subtitle file")];
+                Detail: "not a subtitle file")];
         }
 
         outcomes.AddRange(
-            await _session.TranslateFileAsync(file, _plan.ExplicitSource, targets: targets, fromScan: fromScan));
+            await _session.TranslateFileAsync(file, _plan.ExplicitSource, knownSource: null, targets: targets, skipExisting: fromScan));
 
         return outcomes;
     }

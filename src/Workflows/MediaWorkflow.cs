@@ -329,7 +329,7 @@ public sealed class MediaWorkflow
                 // Every target still in remaining is translated in one call from the single source
                 // subtitle. If sourceSubtitle is null because transcription also failed, those
                 // targets get no outcome here beyond the transcription failure already recorded.
-                outcomes.AddRange(await _session.TranslateFileAsync(sourceSubtitle.FilePath, fromLanguage: from, toLanguages: remaining, skipExisting: skipExisting));
+                outcomes.AddRange(await _session.TranslateFileAsync(sourceSubtitle.FilePath, explicitSource: null, knownSource: from, targets: remaining, skipExisting: skipExisting));
             }
         }
 
@@ -544,7 +544,7 @@ public sealed class MediaWorkflow
             // A language that could not be identified is not passed on as the source.
             var fromLanguage = extracted.LanguageCode == "und" ? null : extracted.LanguageCode;
 
-            var results = await _session.TranslateFileAsync(extracted.FilePath, fromLanguage: fromLanguage, toLanguages: perFile, skipExisting: skipExisting);
+            var results = await _session.TranslateFileAsync(extracted.FilePath, explicitSource: null, knownSource: fromLanguage, targets: perFile, skipExisting: skipExisting);
 
             // The with-expression copies each outcome with Optional set. Outcomes from an explicit
             // --translate-to are added unchanged.

@@ -4,7 +4,7 @@ namespace AiSrt.Workflows
     public enum RunMode
     {
         /// <summary>Default translation mode of the app</summary>
-        Default,
+        Translate,
 
         /// <summary>Lists the streams of the input</summary>
         Streams,

@@ -54,13 +54,14 @@ namespace AiSrt.Workflows
             var backendFailure = EnsureSetup() ? null : "translation backend unavailable";
             if (backendFailure != null)
             {
-                return targets.Select(t => new FileOutcome(filePath, "translate to " + t, OutcomeStatus.Failed, Note: backendFailure)).ToList();
+                return targets.Select(t => new FileOutcome(filePath, "translate to " + t, OutcomeStatus.Failed, Detail: backendFailure)).ToList();
             }
 
             // A styled .ass input stays .ass, so both the skip check and the output use its own
             // extension; every other input is looked for and written as .srt.
-            var keepAss = SubtitlePaths.HasStyledFormat(filePath) && SubtitleFormats.FromPath(filePath) == SubtitleFormat.Ass;
-            Glossary? glossary = string.IsNullOrWhiteSpace(_settings.GlossaryPath) ? null : Glossary.Load(_settings.GlossaryPath, _logger);
+            var keepAss = !_settings.ToSrt && SubtitlePaths.HasStyledFormat(filePath) && SubtitleFormats.FromPath(filePath) == SubtitleFormat.Ass;
+            var glossaryPath = string.IsNullOrWhiteSpace(_settings.GlossaryPath) ? Glossary.FindDefault(filePath) : _settings.GlossaryPath;
+            Glossary? glossary = glossaryPath == null ? null : Glossary.Load(glossaryPath, _logger);
             var outcomes = new List<FileOutcome>();
 
             // Work out which targets are already covered before doing anything expensive.
@@ -72,7 +73,7 @@ namespace AiSrt.Workflows
                     return true;
                 }
                 _logger.LogInformation("{File} is already translated to {Target} ({Existing}). Skipping.", Path.GetFileName(filePath), target, Path.GetFileName(existing));
-                outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Skipped, Note: "already translated"));
+                outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Skipped, Detail: "already translated"));
                 return false;
             }).ToList();
             if (remaining.Count == 0)
@@ -80,14 +81,29 @@ namespace AiSrt.Workflows
                 return outcomes;
             }
 
+            // Any other text subtitle is converted to .srt by ffmpeg first, and that .srt is the
+            // file handed to the service.
+            var workingPath = filePath;
+            if (!keepAss && !string.Equals(Path.GetExtension(filePath), ".srt", StringComparison.OrdinalIgnoreCase))
+            {
+                var (exitCode, converted) = await MediaTools.ConvertSubtitleToSrtAsync(_logger, _configuration, filePath);
+                if (converted == null)
+                {
+                    var status = exitCode == 2 ? OutcomeStatus.Cancelled : OutcomeStatus.Failed;
+                    outcomes.AddRange(remaining.Select(t => new FileOutcome(filePath, "translate to " + t, status, Detail: "conversion to .srt failed")));
+                    return outcomes;
+                }
+                workingPath = converted;
+            }
+
             // Everything that follows is one unit of work for Ctrl+C.
-            using var scope = new ConsoleCancellationScope();
+            using var scope = new ConsoleCancellationScope(_logger, "translation");
 
             // Load the subtitles once, detect the source language once.
             List<SubtitleBlock> blocks;
             try
             {
-                blocks = await SubtitleLoader.LoadBlocksAsync(filePath, scope.Token);
+                blocks = await SubtitleLoader.LoadBlocksAsync(workingPath, scope.Token);
             }
             catch (Exception ex) when (SubtitleLoader.IsSubtitleReadFailure(ex))
             {
@@ -95,7 +111,7 @@ namespace AiSrt.Workflows
                 {
                     // A cancel during loading is caught here with the read failures and is
                     // recorded as failed with the note "cancelled".
-                    outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Failed, Note: ex is OperationCanceledException ? "cancelled" : "unreadable"));
+                    outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Failed, Detail: ex is OperationCanceledException ? "cancelled" : "unreadable"));
                 }
                 return outcomes;
             }
@@ -107,7 +123,7 @@ namespace AiSrt.Workflows
             {
                 foreach (var target in remaining)
                 {
-                    outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Failed, Note: "source language unknown"));
+                    outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Failed, Detail: "source language unknown"));
                 }
                 return outcomes;
             }
@@ -117,9 +133,7 @@ namespace AiSrt.Workflows
                 // Only the user's Ctrl+C is checked between targets, so earlier results are kept
                 // and the rest of the loop ends with an exception.
                 scope.Token.ThrowIfCancellationRequested();
-                // The same path is passed as both the input and the working path, so the output
-                // keeps the input's name.
-                outcomes.Add(await TranslateOneAsync(filePath, filePath, blocks, source, target, keepAss, glossary, scope));
+                outcomes.Add(await TranslateOneAsync(filePath, workingPath, blocks, source, target, keepAss, glossary, scope));
             }
 
             return outcomes;
@@ -140,14 +154,14 @@ namespace AiSrt.Workflows
             if (LanguageHelper.AreSame(source, target))
             {
                 Console.WriteLine(Path.GetFileName(inputPath) + " is already in '" + source + "'. Skipping.");
-                return new FileOutcome(inputPath, step, OutcomeStatus.Skipped, Note: "already in " + source);
+                return new FileOutcome(inputPath, step, OutcomeStatus.Skipped, Detail: "already in " + source);
             }
 
             try
             {
                 if (!ConfirmCost(blocks, source, target))
                 {
-                    return new FileOutcome(inputPath, step, OutcomeStatus.Skipped, Note: "cost not confirmed");
+                    return new FileOutcome(inputPath, step, OutcomeStatus.Skipped, Detail: "cost not confirmed");
                 }
 
                 scope.Token.ThrowIfCancellationRequested();
@@ -166,7 +180,7 @@ namespace AiSrt.Workflows
             catch (TranslationProviderException ex)
             {
                 _logger.LogError("{Message}", ex.Message);
-                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Note: "provider error");
+                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Detail: "provider error");
             }
             catch (OperationCanceledException) when (scope.IsUserCancelled)
             {
@@ -178,23 +192,23 @@ namespace AiSrt.Workflows
                 // A request that times out behind the user's back is not a deliberate cancellation.
                 _logger.LogError("Translation stopped: API request timed out or network failure ({Message}). Increase the provider " +
                     "RequestTimeoutMinutes or reduce its BatchSize in the configuration.", ex.Message);
-                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Note: "timeout");
+                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Detail: "timeout");
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
             {
                 _logger.LogError("File error: {Message}", ex.Message);
-                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Note: ex.Message);
+                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Detail: ex.Message);
             }
             catch (InvalidOperationException ex)
             {
                 // Our own validation errors.
                 _logger.LogError("{Message}", ex.Message);
-                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Note: ex.Message);
+                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Detail: ex.Message);
             }
             catch (HttpRequestException ex)
             {
                 _logger.LogError(ex, "API request failed");
-                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Note: "API request failed");
+                return new FileOutcome(inputPath, step, OutcomeStatus.Failed, Detail: "API request failed");
             }
         }
 
