@@ -127,3 +127,20 @@ public sealed class StubServer : IDisposable
         _process.Dispose();
     }
 }
+
+/// <summary>Runs Debian's ffmpeg to make the videos and subtitles a test reads.</summary>
+public static class Media
+{
+    public static void Ffmpeg(string workDir, params string[] args)
+    {
+        var start = new ProcessStartInfo("ffmpeg") { WorkingDirectory = workDir, RedirectStandardError = true };
+        start.ArgumentList.Add("-y");
+        start.ArgumentList.Add("-loglevel");
+        start.ArgumentList.Add("error");
+        foreach (var arg in args) start.ArgumentList.Add(arg);
+        using var process = Process.Start(start)!;
+        var err = process.StandardError.ReadToEnd();
+        process.WaitForExit();
+        if (process.ExitCode != 0) throw new InvalidOperationException("ffmpeg failed: " + err);
+    }
+}
