@@ -31,7 +31,9 @@ public class TranslationService
             CondenseInstruction: "Each entry below starts with its maximum length in brackets, for example [42]. Rewrite each entry so it fits in that many characters: shorten wording, drop fillers and repetitions, keep names and the essential meaning. Keep the language of the entry. Do not output the bracketed number. Reply with one rewritten entry per input, in the same order, each followed by a line containing exactly ===END_BLOCK===.");
     }
 
-    public async Task<string> TranslateAsync(string inputFilePath, string sourceLang, string targetLang, CancellationToken ct, Glossary? glossary = null)
+    /// <param name="namedAfter">The file the output is named after, when <paramref name="inputFilePath"/> is a
+    /// converted copy of it (movie.vtt read through movie.converted.srt still gives movie.fr.srt).</param>
+    public async Task<string> TranslateAsync(string inputFilePath, string sourceLang, string targetLang, CancellationToken ct, Glossary? glossary = null, string? namedAfter = null)
     {
         var sourceName = LanguageHelper.GetLanguageName(sourceLang) ?? sourceLang;
         var targetName = LanguageHelper.GetLanguageName(targetLang) ?? targetLang;
@@ -52,9 +54,10 @@ public class TranslationService
         // Stackable comes from the input file name. A non-stackable name always writes to the
         // normal translation path, even over another track's translation, which is moved to the
         // backup.
-        var stackingPossible = SubtitleFileNames.SplitLanguageSuffix(inputFilePath).Labelled;
+        namedAfter ??= inputFilePath;
+        var stackingPossible = SubtitleFileNames.SplitLanguageSuffix(namedAfter).Labelled;
 
-        var outputFilePath = SubtitleFileNames.TranslationPath(inputFilePath, targetLang, ".srt");
+        var outputFilePath = SubtitleFileNames.TranslationPath(namedAfter, targetLang, ".srt");
         var conflictingName = Path.GetFileName(outputFilePath);
         var existing = File.Exists(outputFilePath) ? SrtParser.Parse(outputFilePath, _logger) : null;
 
@@ -62,7 +65,7 @@ public class TranslationService
         // output of THIS file goes to a stacked name rather than replacing it.
         if (stackingPossible && existing != null && !IsTranslationOf(existing, blocks))
         {
-            outputFilePath = SubtitleFileNames.StackedTranslationPath(inputFilePath, targetLang, ".srt");
+            outputFilePath = SubtitleFileNames.StackedTranslationPath(namedAfter, targetLang, ".srt");
             _logger.LogInformation(
                 "{Existing} already holds the translation of another subtitle track. Writing to {Output} instead.",
                 conflictingName,

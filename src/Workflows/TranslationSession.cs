@@ -84,7 +84,7 @@ namespace AiSrt.Workflows
             // Any other text subtitle is converted to .srt by ffmpeg first, and that .srt is the
             // file handed to the service.
             var workingPath = filePath;
-            if (!keepAss && !string.Equals(Path.GetExtension(filePath), ".srt", StringComparison.OrdinalIgnoreCase))
+            if (!keepAss && InputFileClassifier.Classify(filePath) == InputFileKind.ConvertibleSubtitle)
             {
                 var (exitCode, converted) = await MediaTools.ConvertSubtitleToSrtAsync(_logger, _configuration, filePath);
                 if (converted == null)
@@ -107,6 +107,10 @@ namespace AiSrt.Workflows
             }
             catch (Exception ex) when (SubtitleLoader.IsSubtitleReadFailure(ex))
             {
+                if (ex is not OperationCanceledException)
+                {
+                    _logger.LogError("{Message}", ex.Message);
+                }
                 foreach (var target in remaining)
                 {
                     // A cancel during loading is caught here with the read failures and is
@@ -170,7 +174,7 @@ namespace AiSrt.Workflows
                 var before = _setup!.Translator.Usage.Snapshot();
                 var produced = keepAss
                     ? await _service!.TranslateAssAsync(workingPath, source, target, scope.Token, glossary)
-                    : await _service!.TranslateAsync(workingPath, source, target, scope.Token, glossary);
+                    : await _service!.TranslateAsync(workingPath, source, target, scope.Token, glossary, inputPath);
 
                 var after = _setup.Translator.Usage.Snapshot();
                 _logger.LogInformation("Usage for this file: {Usage}",
