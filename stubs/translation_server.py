@@ -68,7 +68,8 @@ def answer(system, user, images):
         return "\n".join(f"[image {i + 1}: {w}x{h}]\n{DELIMITER}" for i, (w, h) in enumerate(images))
     texts = segments(user)
     if "identify the language" in system.lower() or "what language" in user.lower():
-        return detect_language(" ".join(texts)) + "\n" + DELIMITER
+        # The sample is every line after the instruction, not only the last one.
+        return detect_language(user.split("\n", 1)[-1]) + "\n" + DELIMITER
     replies = []
     for text in texts:
         condense = re.match(r"^\[(\d+)\]\s*(.*)$", text)
