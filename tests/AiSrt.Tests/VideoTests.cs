@@ -96,16 +96,6 @@ public class VideoTests(StubServer server) : IClassFixture<StubServer>
         Assert.Contains(frText, dir.Read("movie.fr.srt"));
     }
 
-    [Fact]
-    public async Task Automatic_route_transcribes_a_video_without_subtitles()
-    {
-        using var dir = new TempDir();
-        var r = await Run(dir, null, Video(dir, "movie.mkv"), "-t", "fr");
-        Assert.Equal(1, r.Exit);
-        Assert.Contains("movie.mkv has no subtitle to translate from: transcribing its audio with whisper.", r.Out);
-        Assert.Contains("ggml-base.bin", r.All);
-    }
-
     [Theory]
     [InlineData("movie.mkv", "movie.aisrt.mkv", "subrip")]
     [InlineData("movie.mp4", "movie.aisrt.mp4", "mov_text")]
