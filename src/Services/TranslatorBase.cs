@@ -51,10 +51,9 @@ public abstract class TranslatorBase : ITranslator
 
         // Retries handle only rate-limit and server errors plus HttpClient timeouts. With
         // exponential backoff from 2s the waits are 2s, 4s, 8s and so on; maxRetries 3 means at
-        // most 4 sends in total; 0 means a single send (Polly refuses a retry strategy of 0).
-        var pipeline = new ResiliencePipelineBuilder<ProviderResponse>();
-        if (_maxRetries > 0)
-            pipeline.AddRetry(new RetryStrategyOptions<ProviderResponse>
+        // most 4 sends in total.
+        _retryPipeline = new ResiliencePipelineBuilder<ProviderResponse>()
+            .AddRetry(new RetryStrategyOptions<ProviderResponse>
             {
                 MaxRetryAttempts = _maxRetries,
                 BackoffType = DelayBackoffType.Exponential,
@@ -83,8 +82,8 @@ public abstract class TranslatorBase : ITranslator
                     }
                     return ValueTask.CompletedTask;
                 }
-            });
-        _retryPipeline = pipeline.Build();
+            })
+            .Build();
     }
 
     public string ModelName => Model;

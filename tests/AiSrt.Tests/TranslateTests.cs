@@ -191,12 +191,12 @@ public class TranslatorRulesTests
         var (c, s, u, log) = (new HttpClient(handler), "sys {0} {1}", "Translate {0} to {1}", NullLogger.Instance);
         return kind switch
         {
-            "openai" => new OpenAiTranslator(c, "http://x/v1", "gpt", 0.5, 0, s, u, log),
-            "anthropic" => new AnthropicTranslator(c, "http://x/v1", "claude", 0.3, 100, 0, s, u, log),
-            "gemini" => new GeminiTranslator(c, "http://x/v1beta", "gem", null, "low", 0, s, u, log),
-            "xai" => new XaiTranslator(c, "http://x/v1", "grok", 0.3, 0, s, u, log),
-            "ollama" => new OllamaTranslator(c, "http://x", "llama", 0.3, 4096, 0, s, u, "FORMAT", log),
-            _ => new GenericOpenAiTranslator(c, new OpenAiCompatibleProfile { Name = "host", Label = "Host", BaseUrl = "http://x/v1", EnvVariables = [] }, null, 0, s, u, log),
+            "openai" => new OpenAiTranslator(c, "http://x/v1", "gpt", 0.5, 1, s, u, log),
+            "anthropic" => new AnthropicTranslator(c, "http://x/v1", "claude", 0.3, 100, 1, s, u, log),
+            "gemini" => new GeminiTranslator(c, "http://x/v1beta", "gem", null, "low", 1, s, u, log),
+            "xai" => new XaiTranslator(c, "http://x/v1", "grok", 0.3, 1, s, u, log),
+            "ollama" => new OllamaTranslator(c, "http://x", "llama", 0.3, 4096, 1, s, u, "FORMAT", log),
+            _ => new GenericOpenAiTranslator(c, new OpenAiCompatibleProfile { Name = "host", Label = "Host", BaseUrl = "http://x/v1", EnvVariables = [] }, null, 1, s, u, log),
         };
     }
 
