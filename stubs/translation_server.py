@@ -102,6 +102,11 @@ def parts_of(content):
 
 
 class Handler(BaseHTTPRequestHandler):
+    # Keep-alive, as the program's HTTP client expects; with Nagle off the headers and the body,
+    # written apart, don't wait for the client's delayed acknowledgement.
+    protocol_version = "HTTP/1.1"
+    disable_nagle_algorithm = True
+
     def send_json(self, status, body):
         data = json.dumps(body).encode()
         self.send_response(status)
