@@ -107,7 +107,7 @@ public static class ConfigCommand
             value = parsed!.Name;
         }
         else if (actual.EndsWith("Language", StringComparison.OrdinalIgnoreCase)
-                 && actual.StartsWith("Translation:", StringComparison.OrdinalIgnoreCase))
+                 && actual.StartsWith("Translation:Default", StringComparison.OrdinalIgnoreCase))
         {
             // A language is a code, so a word like "french" is refused rather than written.
             if (!LanguageHelper.IsSupported(value))
@@ -146,7 +146,7 @@ public static class ConfigCommand
                 return 0;
             }
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException)
         {
             Console.Error.WriteLine($"Error: {exception.Message}");
             return 1;

@@ -287,9 +287,12 @@ public sealed class TesseractOcrService : ISubtitleOcrEngine
             _logger.LogInformation("Downloading tesseract from {Url}...", downloadUrl);
 
             await using var responseStream = await httpClient.GetStreamAsync(downloadUrl, ct);
-            await using var fileStream = File.Create(tempArchivePath);
-            await responseStream.CopyToAsync(fileStream, ct);
-            await fileStream.FlushAsync(ct);
+            // The archive is closed before it is extracted: File.Create holds it exclusively.
+            await using (var fileStream = File.Create(tempArchivePath))
+            {
+                await responseStream.CopyToAsync(fileStream, ct);
+                await fileStream.FlushAsync(ct);
+            }
 
             _logger.LogInformation("Download complete, extracting tesseract files...");
 

@@ -715,7 +715,9 @@ public static class TranslatorFactory
             logger.LogWarning("Invalid {Key} ({Value}), falling back to {Fallback} minutes.", key, timeoutMinutes, fallbackMinutes);
             timeoutMinutes = fallbackMinutes;
         }
-        return TimeSpan.FromMinutes(timeoutMinutes);
+        // HttpClient refuses a timeout beyond int.MaxValue milliseconds (about 35,791 minutes), so
+        // a larger value is held at that ceiling.
+        return TimeSpan.FromMinutes(Math.Min(timeoutMinutes, int.MaxValue / 60_000));
     }
 
     //---------------------------------------------------------------------------

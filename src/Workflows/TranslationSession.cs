@@ -135,8 +135,12 @@ namespace AiSrt.Workflows
             foreach (var target in remaining)
             {
                 // Only the user's Ctrl+C is checked between targets, so earlier results are kept
-                // and the rest of the loop ends with an exception.
-                scope.Token.ThrowIfCancellationRequested();
+                // and the targets not started are recorded as cancelled.
+                if (scope.Token.IsCancellationRequested)
+                {
+                    outcomes.Add(new FileOutcome(filePath, "translate to " + target, OutcomeStatus.Cancelled));
+                    continue;
+                }
                 outcomes.Add(await TranslateOneAsync(filePath, workingPath, blocks, source, target, keepAss, glossary, scope));
             }
 

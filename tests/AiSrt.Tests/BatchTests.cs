@@ -81,6 +81,23 @@ public class BatchTests(StubServer server) : IClassFixture<StubServer>
     }
 
     [Fact]
+    public async Task Sigint_during_the_first_of_two_targets_keeps_both_in_the_report()
+    {
+        using var dir = new TempDir();
+        dir.File("big.srt", string.Concat(Enumerable.Range(1, 3000).Select(i => $"{i}\n00:00:01,000 --> 00:00:02,000\nLine {i}\n\n")));
+        var env = server.Env("openai");
+        env["AISRT_OpenAI__BatchSize"] = "1";
+        using var run = new Watcher(dir.Path, env, "big.srt", "-s", "en", "-t", "fr,de", "-ni");
+
+        await run.WaitForAsync("Started at");
+        var (exit, output) = await run.InterruptAsync();
+
+        Assert.Equal(2, exit);
+        Assert.Contains("[stopped] big.srt: translate to fr", output);
+        Assert.Contains("[stopped] big.srt: translate to de", output);
+    }
+
+    [Fact]
     public void Scanning_leaves_out_own_outputs_sidecars_and_other_files()
     {
         using var dir = new TempDir();

@@ -67,6 +67,7 @@ public class CliTests(StubServer stub) : IClassFixture<StubServer>
         Assert.Equal("anthropic", (await Config("get", "provider")).Out.Trim());
         Assert.Equal(0, (await Config("set", "target", "pt-br")).Exit);
         Assert.Equal(0, (await Config("set", "OpenAI:ApiKey", "sk-secret-value-1234")).Exit);
+        Assert.Equal(0, (await Config("set", "Translation:DetectSourceLanguage", "false")).Exit);
 
         var list = await Config("list");
         Assert.Contains("pt-BR", list.Out);

@@ -1,5 +1,6 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
+using System.IO.Compression;
 using Microsoft.Extensions.Logging.Abstractions;
 
 namespace AiSrt.Tests;
@@ -28,6 +29,42 @@ public class OcrTests(StubServer stub, OcrTests.TessdataServer tessdata) : IClas
         Assert.Contains("No text recognised in the subtitle shown at 00:00:04,000", run.All);
         Assert.Equal($"1\n00:00:01,000 --> 00:00:03,000\n{hello}\n\n2\n00:00:07,000 --> 00:00:09,000\n{hello.Replace("HELLO", "OH")}",
             dir.Read("movie.en.srt").TrimStart('\uFEFF').ReplaceLineEndings("\n").TrimEnd());
+    }
+
+    [Fact]
+    public async Task A_missing_tesseract_is_fetched_from_the_configured_zip_then_reads()
+    {
+        using var dir = new TempDir();
+        MakeMovie(dir.Path, "eng", "HELLO");
+        using (var zip = ZipFile.Open(Path.Combine(dir.Path, "tesseract.zip"), ZipArchiveMode.Create))
+        {
+            var entry = zip.CreateEntry("Tesseract-OCR/tesseract");
+            entry.ExternalAttributes = Convert.ToInt32("100755", 8) << 16;
+            using var script = new StreamWriter(entry.Open());
+            script.Write("#!/bin/sh\nexec /usr/bin/tesseract \"$@\"\n");
+        }
+        // Only ffmpeg and ffprobe are on the PATH, so tesseract has to come from the download.
+        var tools = Directory.CreateDirectory(Path.Combine(dir.Path, "tools")).FullName;
+        foreach (var tool in new[] { "ffmpeg", "ffprobe" }) File.CreateSymbolicLink(Path.Combine(tools, tool), "/usr/bin/" + tool);
+        using var downloads = new TessdataServer(dir.Path);
+        var env = new Dictionary<string, string?>
+        {
+            ["PATH"] = tools,
+            ["AISRT_Ocr__TessdataBaseUrl"] = tessdata.Url,
+            ["AISRT_Ocr__DownloadUrlLinux"] = downloads.Url + "/tesseract.zip",
+        };
+
+        try
+        {
+            var run = await Cli.RunAsync(dir.Path, env, null, "movie.mkv", "--extract", "-ni");
+
+            Assert.Contains("1 file(s) extracted", run.All);
+            Assert.Contains("HELLO", dir.Read("movie.en.srt"));
+        }
+        finally
+        {
+            File.Delete(Path.Combine(AppContext.BaseDirectory, "tesseract"));
+        }
     }
 
     [Fact]
@@ -275,16 +312,20 @@ public class OcrTests(StubServer stub, OcrTests.TessdataServer tessdata) : IClas
         }
     }
 
-    /// <summary>python3's http.server over Debian's tessdata, where Ocr:TessdataBaseUrl points.</summary>
+    /// <summary>python3's http.server over Debian's tessdata, where Ocr:TessdataBaseUrl points, or over another folder.</summary>
     public sealed class TessdataServer : IDisposable
     {
         private readonly Process _process;
 
         public string Url { get; }
 
-        public TessdataServer()
+        public TessdataServer() : this("/usr/share/tesseract-ocr/5/tessdata")
         {
-            var start = new ProcessStartInfo("python3", ["-u", "-m", "http.server", "0", "--bind", "127.0.0.1", "--directory", "/usr/share/tesseract-ocr/5/tessdata"])
+        }
+
+        internal TessdataServer(string directory)
+        {
+            var start = new ProcessStartInfo("python3", ["-u", "-m", "http.server", "0", "--bind", "127.0.0.1", "--directory", directory])
             {
                 RedirectStandardOutput = true,
                 RedirectStandardError = true,
