@@ -146,7 +146,7 @@ public static class ConfigCommand
                 return 0;
             }
         }
-        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException or UnauthorizedAccessException)
+        catch (Exception exception) when (exception is ArgumentException or InvalidOperationException or IOException)
         {
             Console.Error.WriteLine($"Error: {exception.Message}");
             return 1;
