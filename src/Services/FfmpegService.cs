@@ -29,7 +29,7 @@ public class FfmpegService
 
     /// <summary>
     /// Extracts subtitle streams from a video file. When <paramref name="selection"/> is null and
-    /// there are several extractable streams, asks which one to extract on stdin (issue #1, part B):
+    /// there are several extractable streams, asks which one to extract on stdin (issue #1):
     /// the user can choose one by index or extract them all.
     /// </summary>
     public async Task<List<ExtractedSubtitle>> ExtractSubtitlesAsync(string videoPath, StreamSelection? selection, CancellationToken ct)
@@ -450,7 +450,7 @@ public class FfmpegService
     }
 
     /// <summary>
-    /// Resolves an explicit <c>--stream N</c> selection (issue #1, part B): only extractable
+    /// Resolves an explicit <c>--stream N</c> selection (issue #1): only extractable
     /// streams can be selected, and the request is rejected with a clear message otherwise.
     /// </summary>
     private List<SubtitleStreamInfo> ResolveRequestedStream(
