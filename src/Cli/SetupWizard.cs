@@ -54,8 +54,8 @@ public static class SetupWizard
 
         // A null key name means the provider takes no key, as for a local one, and the key step is
         // skipped.
-        var keyKey = TranslatorFactory.ApiKeyConfigKey(provider, configuration);
-        if (keyKey is not null)
+        var keyName = TranslatorFactory.ApiKeyConfigKey(provider, configuration);
+        if (keyName is not null)
         {
             var present = TranslatorFactory.IsConfigured(provider, configuration);
             var key = answers.ApiKey;
@@ -73,7 +73,7 @@ public static class SetupWizard
             // before the provider is made the default.
             if (!string.IsNullOrEmpty(key))
             {
-                UserConfigStore.Set(keyKey, key);
+                UserConfigStore.Set(keyName, key);
             }
             else if (!present)
             {

@@ -531,7 +531,7 @@ public static class TranslatorFactory
         var numCtx      = configuration.GetInt("Ollama:NumCtx", 8192);
         // The global batch size is used unless the Ollama section overrides it; unlike compatible
         // local profiles, there is no smaller default here.
-        var batchSize2  = configuration.GetInt("Ollama:BatchSize", batchSize);
+        var ollamaBatchSize = configuration.GetInt("Ollama:BatchSize", batchSize);
 
         // No fixed 10-minute timeout: a local generation can take minutes.
         var httpClient = CreateHttpClient(configuration, logger, "Ollama:RequestTimeoutMinutes", fallbackMinutes: 30, client => { });
@@ -548,7 +548,7 @@ public static class TranslatorFactory
         logger.LogInformation("Using Ollama at {BaseUrl} with model {Model}", rawBase, model);
         return new TranslatorSetup(httpClient,
             translator,
-            batchSize2,
+            ollamaBatchSize,
             maxLineLength);
     }
 
