@@ -161,14 +161,14 @@ public sealed class BatchRunner : IDisposable
                 // A file that just appeared may still be being copied: it is taken only
                 // once its size and timestamp are unchanged since the previous scan.
                 // On the first scan a file already older than one interval counts as settled.
-                var isNew = (lastSeen.TryGetValue(file, out var previous) && previous == signature)
+                var isSettled = (lastSeen.TryGetValue(file, out var previous) && previous == signature)
                     || (firstScan && DateTime.UtcNow - info.LastWriteTimeUtc > interval);
 
                 // This is updated even when the file is not taken, so the next scan compares
                 // against the latest size rather than the first one seen.
                 lastSeen[file] = signature;
 
-                if (!isNew)
+                if (!isSettled)
                 {
                     continue;
                 }

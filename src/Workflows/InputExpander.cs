@@ -27,7 +27,7 @@ public static class InputExpander
 {
     public static ExpandedInputs Expand(IReadOnlyList<string> arguments, bool recursive)
     {
-        var explicitFiles = new List<string>();
+        var candidates = new List<string>();
         var directories = new List<string>();
         var missing = new List<string>();
         var scannedSet = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
@@ -40,7 +40,7 @@ public static class InputExpander
             // goes in unfiltered: named files skip the extension and artifact checks.
             if (File.Exists(current))
             {
-                explicitFiles.Add(Path.GetFullPath(current));
+                candidates.Add(Path.GetFullPath(current));
                 continue;
             }
 
@@ -49,7 +49,7 @@ public static class InputExpander
                 var root = Path.GetFullPath(current);
                 directories.Add(root);
                 var scanned = ScanDirectory(root, recursive);
-                explicitFiles.AddRange(scanned);
+                candidates.AddRange(scanned);
                 scannedSet.UnionWith(scanned);
                 continue;
             }
@@ -66,7 +66,7 @@ public static class InputExpander
                     missing.Add(current);
                 }
 
-                explicitFiles.AddRange(matched);
+                candidates.AddRange(matched);
                 scannedSet.UnionWith(matched);
                 continue;
             }
@@ -86,7 +86,7 @@ public static class InputExpander
         var files = new List<string>();
         // Distinct keeps the first occurrence, so the order stays that of the arguments, with each
         // folder's contents in name order.
-        files.AddRange(explicitFiles.Distinct(StringComparer.OrdinalIgnoreCase));
+        files.AddRange(candidates.Distinct(StringComparer.OrdinalIgnoreCase));
 
         return new ExpandedInputs(files, directories, missing, scannedSet);
     }

@@ -63,14 +63,12 @@ public static class MediaTools
 
         // Scope for the whole conversion: its token is what ConvertToSrtAsync observes, and
         // IsUserCancelled tells a confirmed Ctrl+C apart from other cancellations.
-        using var cts = new ConsoleCancellationScope(logger, "conversion");
+        using var scope = new ConsoleCancellationScope(logger, "conversion");
         try
         {
-            var outputPath = await ffmpeg.ConvertToSrtAsync(subtitlePath, cts.Token);
-
-            return (0, outputPath);
+            return (0, await ffmpeg.ConvertToSrtAsync(subtitlePath, scope.Token));
         }
-        catch (OperationCanceledException) when (cts.IsUserCancelled)
+        catch (OperationCanceledException) when (scope.IsUserCancelled)
         {
             // Exit code 2 marks a user cancellation; every other failure below returns 1.
             logger.LogWarning("Conversion was cancelled by the user (Ctrl+C confirmed).");

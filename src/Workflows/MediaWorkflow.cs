@@ -449,11 +449,11 @@ public sealed class MediaWorkflow
 
         // Transcription is long: Ctrl+C must be confirmed, and its message names transcription.
         using var scope = new ConsoleCancellationScope(_logger, "transcription");
-        var available = MediaTools.CreateFfmpeg(_logger, _configuration);
+        var ffmpeg = MediaTools.CreateFfmpeg(_logger, _configuration);
 
         try
         {
-            await available.EnsureFfmpegAvailableAsync(scope.Token);
+            await ffmpeg.EnsureFfmpegAvailableAsync(scope.Token);
 
             var whisper = new WhisperService(_logger, whisperDownloadUrl, whisperCudaUrl, modelBaseUrl);
             var produced = await whisper.TranscribeVideoAsync(
@@ -591,8 +591,8 @@ public sealed class MediaWorkflow
         }
 
         // A base code, or one with a region or script tag naming the variety a subtitle contains.
-        var path = "a two-letter ISO 639-1 code (fr, es, de, ja...), optionally with a region or script (pt-BR, es-419, zh-Hant)";
-        var retry = ConsolePrompt.Prompt($"Unsupported language code '{trimmed}'. Enter {path}, or press Enter to skip: ")?.Trim();
+        var expectedFormat = "a two-letter ISO 639-1 code (fr, es, de, ja...), optionally with a region or script (pt-BR, es-419, zh-Hant)";
+        var retry = ConsolePrompt.Prompt($"Unsupported language code '{trimmed}'. Enter {expectedFormat}, or press Enter to skip: ")?.Trim();
 
         // Only one retry is given. A second unsupported code, a blank answer or end of input all
         // skip this file.
@@ -630,11 +630,11 @@ public sealed class MediaWorkflow
         }
 
         using var scope = new ConsoleCancellationScope(_logger, "mux");
-        var available = MediaTools.CreateFfmpeg(_logger, _configuration);
+        var ffmpeg = MediaTools.CreateFfmpeg(_logger, _configuration);
 
         try
         {
-            var output = await available.MuxSubtitlesAsync(videoPath, subtitles, scope.Token);
+            var output = await ffmpeg.MuxSubtitlesAsync(videoPath, subtitles, scope.Token);
             outcomes.Add(new FileOutcome(videoPath, "mux", OutcomeStatus.Done, output, null, false, null));
         }
         catch (OperationCanceledException) when (scope.IsUserCancelled)

@@ -297,8 +297,8 @@ namespace AiSrt.Workflows
                 translator.GetUserInstructionPrompt(sourceName, targetName).Length;
             // Each block's lines are joined with spaces, so the estimate counts the same text that
             // is sent.
-            var textLengths = blocks.Select(b => string.Join(" ", b.TextLines)).ToList();
-            var (inputTokens, outputTokens) = CostEstimator.EstimateTokens(textLengths, _setup.BatchSize, promptOverhead);
+            var texts = blocks.Select(b => string.Join(" ", b.TextLines)).ToList();
+            var (inputTokens, outputTokens) = CostEstimator.EstimateTokens(texts, _setup.BatchSize, promptOverhead);
 
             var cost = _costs.CostOf(translator.ModelName, inputTokens, outputTokens);
             if (cost == null)
