@@ -101,7 +101,7 @@ public class FfmpegService
         // Containers other than mp4-like ones and webm are written as .mkv, which takes the
         // subtitle streams as copied. mp4, m4v and mov need mov_text and webm needs webvtt,
         // because "-c copy" alone would keep a codec that container cannot hold.
-        var extension = Path.GetExtension(videoPath).ToLowerInvariant() switch
+        var container = Path.GetExtension(videoPath).ToLowerInvariant() switch
         {
             ".mkv"        => (Extension: ".mkv", SubtitleCodec: (string?)null),
             ".mp4" or ".m4v" or ".mov" => (Extension: Path.GetExtension(videoPath).ToLowerInvariant(), SubtitleCodec: "mov_text"),
@@ -109,14 +109,14 @@ public class FfmpegService
             _             => (Extension: ".mkv", SubtitleCodec: (string?)null),
         };
         var directory = Path.GetDirectoryName(Path.GetFullPath(videoPath))!;
-        var outputPath = Path.Combine(directory, Path.GetFileNameWithoutExtension(videoPath) + ".aisrt" + extension.Extension);
+        var outputPath = Path.Combine(directory, Path.GetFileNameWithoutExtension(videoPath) + ".aisrt" + container.Extension);
         // ffmpeg writes to a temporary name first, so a failed run never leaves a half-written
         // file under the final output name.
-        var temporaryPath = Path.Combine(directory, Path.GetFileNameWithoutExtension(videoPath) + ".aisrt.tmp" + extension.Extension);
+        var temporaryPath = Path.Combine(directory, Path.GetFileNameWithoutExtension(videoPath) + ".aisrt.tmp" + container.Extension);
 
         // Only the count of subtitle streams matters here, because "-metadata:s:s:N" numbers
         // subtitle streams alone.
-        var existingStreams = (await ProbeSubtitleStreamsAsync(videoPath, ct)).Count;
+        var existingSubtitleCount = (await ProbeSubtitleStreamsAsync(videoPath, ct)).Count;
 
         var arguments = new StringBuilder();
         arguments.Append("-y -i " + QuoteArgument(videoPath));
@@ -130,15 +130,15 @@ public class FfmpegService
             arguments.Append($" -map {index + 1}:0");
 
         arguments.Append(" -c copy");
-        if (extension.SubtitleCodec != null)
-            arguments.Append($" -c:s {extension.SubtitleCodec}");
+        if (container.SubtitleCodec != null)
+            arguments.Append($" -c:s {container.SubtitleCodec}");
 
         for (var index = 0; index < subtitles.Count; index++)
         {
             // Metadata indexes count only subtitle streams in the output, so the new tracks come
             // after the subtitle streams the video already has. With 2 existing subtitle streams,
             // the first added track is s:s:2.
-            var streamInFile = existingStreams + index;
+            var streamInFile = existingSubtitleCount + index;
             var languageCode = subtitles[index].LanguageCode;
             // Double quotes are swapped for single ones so that a language name cannot end the
             // quoted title value early.

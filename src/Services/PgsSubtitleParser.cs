@@ -300,10 +300,10 @@ public static class PgsSubtitleParser
         }
 
         byte paletteId = payload[0];
-        if (!palettes.TryGetValue(paletteId, out byte[] alpha))
+        if (!palettes.TryGetValue(paletteId, out byte[] palette))
         {
-            alpha = new byte[256];
-            palettes[paletteId] = alpha;
+            palette = new byte[256];
+            palettes[paletteId] = palette;
         }
 
         // Entries are id, luminance, two colour-difference bytes and opacity (5 bytes each).
@@ -315,7 +315,7 @@ public static class PgsSubtitleParser
             int opacity = payload[entry + 4]; // 0 transparent .. 255 opaque
             // Opacity scales luminance into 0..255. For example luminance 200 at opacity 128 gives
             // 100.
-            alpha[id] = (byte)(luminance * opacity / 255);
+            palette[id] = (byte)(luminance * opacity / 255);
         }
     }
 
@@ -453,16 +453,16 @@ public static class PgsSubtitleParser
     // RLE decoder of the PGS bitmap format: a non-zero byte is one pixel of that colour; a
     // 0x00 escape either ends a line or introduces a 6- or 14-bit run count, followed by a
     // colour byte or standing for colour 0.
-    private static void Draw(byte[] canvas, int canvasWidth, int canvasHeight, int originX, int originY, PgsObject data, byte[] palette)
+    private static void Draw(byte[] canvas, int canvasWidth, int canvasHeight, int originX, int originY, PgsObject graphic, byte[] palette)
     {
-        ReadOnlySpan<byte> rle = data.Data;
+        ReadOnlySpan<byte> rle = graphic.Data;
         int position = 0;
         int column = 0;
         int row = 0;
 
         // Decoding stops at the declared height even if RLE data remains, so surplus lines from a
         // bad stream never paint outside the object.
-        while (position < rle.Length && row < data.Height)
+        while (position < rle.Length && row < graphic.Height)
         {
             int runLength;
             byte color;
@@ -505,7 +505,7 @@ public static class PgsSubtitleParser
                         }
 
                         // A 14-bit run reaches 16383 pixels, far past any object width; the clip
-                        // against data.Width below keeps it inside the object's row.
+                        // against graphic.Width below keeps it inside the object's row.
                         runLength = ((flags & 0x3F) << 8) | rle[position++];
                         color = 0;
                         break;
@@ -540,7 +540,7 @@ public static class PgsSubtitleParser
             if (gray != 0 && y >= 0 && y < canvasHeight)
             {
                 int from = Math.Max(0, column);
-                int to = Math.Min(data.Width, column + runLength);
+                int to = Math.Min(graphic.Width, column + runLength);
                 int rowStart = y * canvasWidth;
                 for (int x = from; x < to; x++)
                 {

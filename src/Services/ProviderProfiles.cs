@@ -199,7 +199,7 @@ public static class ProviderProfiles
 
         // Aliases map to preset names, and any other name is lowercased. "Mistral" and "mistral"
         // therefore resolve alike and read the same config section.
-        string canonical = Aliases.TryGetValue(requested, out string? alias) ? alias : requested.ToLowerInvariant();
+        string canonical = Aliases.TryGetValue(requested, out string? presetName) ? presetName : requested.ToLowerInvariant();
         OpenAiCompatibleProfile? preset = Presets.FirstOrDefault(p => p.Name == canonical);
         var section = configuration.GetSection($"Providers:{canonical}");
 
@@ -239,11 +239,11 @@ public static class ProviderProfiles
         return Overlay(profile, section);
     }
 
-    private static OpenAiCompatibleProfile Overlay(OpenAiCompatibleProfile preset, IConfigurationSection section)
+    private static OpenAiCompatibleProfile Overlay(OpenAiCompatibleProfile profile, IConfigurationSection section)
     {
-        // The copy is case-insensitive, so a configured "x-title" replaces the preset's "X-Title".
-        // The preset's own dictionary is never modified.
-        var headers = new Dictionary<string, string>(preset.Headers, StringComparer.OrdinalIgnoreCase);
+        // The copy is case-insensitive, so a configured "x-title" replaces the profile's "X-Title".
+        // The profile's own dictionary is never modified.
+        var headers = new Dictionary<string, string>(profile.Headers, StringComparer.OrdinalIgnoreCase);
         foreach (var header in section.GetSection("Headers").GetChildren())
         {
             // Header entries that have child keys but no value of their own are skipped.
@@ -253,23 +253,22 @@ public static class ProviderProfiles
             }
         }
 
-        // "A, B,," gives ["A","B"]. An empty or missing setting falls back to the preset's
+        // "A, B,," gives ["A","B"]. An empty or missing setting falls back to the profile's
         // variables rather than leaving none.
         string[]? configuredEnvironment = section["ApiKeyEnv"]?.Split(',', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries);
-        string[] environmentVariables = configuredEnvironment is { Length: > 0 } ? configuredEnvironment : preset.EnvVariables;
-        bool isLocal = preset.IsLocal;
-        // An unrecognised Auth value parses to null and keeps the preset's auth instead of
+        string[] environmentVariables = configuredEnvironment is { Length: > 0 } ? configuredEnvironment : profile.EnvVariables;
+        // An unrecognised Auth value parses to null and keeps the profile's auth instead of
         // failing.
-        ProfileAuth auth = ParseAuth(section["Auth"]) ?? preset.Auth;
+        ProfileAuth auth = ParseAuth(section["Auth"]) ?? profile.Auth;
 
-        return preset with
+        return profile with
         {
-            Label = NonEmpty(section["Label"]) ?? preset.Label,
-            BaseUrl = NonEmpty(section["BaseUrl"])?.TrimEnd('/') ?? preset.BaseUrl,
-            Model = NonEmpty(section["Model"]) ?? preset.Model,
+            Label = NonEmpty(section["Label"]) ?? profile.Label,
+            BaseUrl = NonEmpty(section["BaseUrl"])?.TrimEnd('/') ?? profile.BaseUrl,
+            Model = NonEmpty(section["Model"]) ?? profile.Model,
             EnvVariables = environmentVariables,
             Auth = auth,
-            IsLocal = isLocal || (preset.IsCustom && auth == ProfileAuth.None),
+            IsLocal = profile.IsLocal || (profile.IsCustom && auth == ProfileAuth.None),
             Headers = headers,
         };
     }

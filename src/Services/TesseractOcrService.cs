@@ -63,12 +63,12 @@ public sealed class TesseractOcrService : ISubtitleOcrEngine
     {
         get
         {
-            var configKey = $"set \"{DownloadUrlKey}\" in appsettings.json";
+            var configHint = $"set \"{DownloadUrlKey}\" in appsettings.json";
             return RuntimeTarget.Os switch
             {
-                "Mac" => $"Install it with 'brew install tesseract', or {configKey}.",
-                "Linux" => $"Install it with 'sudo apt install tesseract-ocr', or {configKey}.",
-                _ => $"Install it with 'winget install tesseract-ocr.tesseract', or {configKey}.",
+                "Mac" => $"Install it with 'brew install tesseract', or {configHint}.",
+                "Linux" => $"Install it with 'sudo apt install tesseract-ocr', or {configHint}.",
+                _ => $"Install it with 'winget install tesseract-ocr.tesseract', or {configHint}.",
             };
         }
     }
