@@ -21,7 +21,7 @@ internal class Program
     {
         // The previous encoding is kept so the finally block at the end of Main can put it back.
         // Null means there is nothing to restore.
-        var encoding = UseUtf8Console();
+        var previousEncoding = UseUtf8Console();
 
         var inputsArgument = new Argument<string[]>("files")
         {
@@ -368,7 +368,7 @@ internal class Program
             return code;
         });
 
-        var parseConfiguration = new InvocationConfiguration
+        var invocationConfiguration = new InvocationConfiguration
         {
             // Each processing already waits for ffmpeg / whisper.cpp to exit, after killing the
             // whole process tree on a hard cancel. Draining an already finished process only added
@@ -378,13 +378,13 @@ internal class Program
 
         try
         {
-            return await rootCommand.Parse(args).InvokeAsync(parseConfiguration);
+            return await rootCommand.Parse(args).InvokeAsync(invocationConfiguration);
         }
         finally
         {
             // Restoring the encoding in finally covers every exit path, including exceptions
             // thrown by the invocation.
-            RestoreConsoleEncoding(encoding);
+            RestoreConsoleEncoding(previousEncoding);
         }
     }
 

@@ -31,7 +31,7 @@ public static class ConfigCommand
     /// A key that is not an alias passes through unchanged, so full keys such as "Ocr:Vision:Model"
     /// work too.
     /// </summary>
-    public static string Resolve(string key) => Aliases.TryGetValue(key, out var configured) ? configured : key;
+    public static string Resolve(string key) => Aliases.TryGetValue(key, out var fullKey) ? fullKey : key;
 
     public static int List()
     {
@@ -104,7 +104,7 @@ public static class ConfigCommand
             }
 
             // The canonical provider name is stored rather than the text typed.
-            value = parsed!.Name;
+            value = parsed.Name;
         }
         else if (actual.EndsWith("Language", StringComparison.OrdinalIgnoreCase)
                  && actual.StartsWith("Translation:Default", StringComparison.OrdinalIgnoreCase))

@@ -173,14 +173,14 @@ public static class SetupWizard
             // configuration.
             TranslatorFactory.TryParseProvider(name, configuration, out var choice);
 
-            var label = TranslatorFactory.LabelOf(choice!, configuration);
-            var kind = TranslatorFactory.IsLocal(choice!, configuration) ? "local, free, no key" : "API key";
-            if (TranslatorFactory.IsConfigured(choice!, configuration) && !TranslatorFactory.IsLocal(choice!, configuration))
+            var label = TranslatorFactory.LabelOf(choice, configuration);
+            var kind = TranslatorFactory.IsLocal(choice, configuration) ? "local, free, no key" : "API key";
+            if (TranslatorFactory.IsConfigured(choice, configuration) && !TranslatorFactory.IsLocal(choice, configuration))
             {
                 kind += ", configured";
             }
 
-            var marker = current?.Name == choice!.Name ? " (current)" : string.Empty;
+            var marker = current?.Name == choice.Name ? " (current)" : string.Empty;
             Console.WriteLine($"  {index + 1,2}. {name,-11} {label,-18} [{kind}]{marker}");
         }
 

@@ -17,17 +17,17 @@ public static class SubtitleFileNames
     /// </summary>
     public static (string BaseName, bool Labelled) SplitLanguageSuffix(string sourcePath)
     {
-        string first = Path.GetFileNameWithoutExtension(sourcePath);
-        string suffix = Path.GetExtension(first);
+        string nameWithoutExtension = Path.GetFileNameWithoutExtension(sourcePath);
+        string suffix = Path.GetExtension(nameWithoutExtension);
         // A one-character suffix is just "." (or empty), so it is rejected before slicing off the
         // dot.
         if (suffix.Length <= 1 || !LanguageHelper.IsFileNameLanguageSuffix(suffix[1..]))
         {
-            return (first, false);
+            return (nameWithoutExtension, false);
         }
 
-        // Strips the label: "movie.de.srt" gives first "movie.de", then "movie".
-        return (Path.GetFileNameWithoutExtension(first), true);
+        // Strips the label: "movie.de.srt" gives "movie.de", then "movie".
+        return (Path.GetFileNameWithoutExtension(nameWithoutExtension), true);
     }
 
     public static string TranslationPath(string sourcePath, string target, string extension)
