@@ -34,7 +34,6 @@ internal static class ProviderPreflight
         {
             await translator.PreflightAsync(ct);
             PreflightResults[key] = null;
-            PreflightResults[provider.Name + "|" + translator.ModelName] = null;
         }
         catch (TranslationProviderException ex)
         {

@@ -296,10 +296,9 @@ public abstract class TranslatorBase : ITranslator
         // A 2xx body that is not valid JSON throws JsonException from Parse, and it is not caught
         // here.
         using var doc = JsonDocument.Parse(response.Body);
-        var root = doc.RootElement;
         // Usage is recorded before content extraction, so tokens are still counted if
         // ExtractContent later throws.
-        RecordUsage(root);
+        RecordUsage(doc.RootElement);
 
         return ExtractContent(doc);
     }

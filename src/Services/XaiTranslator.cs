@@ -126,13 +126,11 @@ public sealed class XaiTranslator : OpenAiCompatibleTranslator
             "The xAI API could not be reached. Check your internet connection.",
             ct);
 
-        var statusCode = (int)response.Status;
-        if (statusCode is >= 200 and <= 299)
+        if ((int)response.Status is >= 200 and <= 299)
         {
             // A null result means the listing could not be read, which is treated like a listed
             // model, so only a confirmed absence warns.
-            var listed = IsModelListed(response.Body);
-            if (listed == false)
+            if (IsModelListed(response.Body) == false)
             {
                 Logger.LogWarning(
                     "The model \"{Model}\" is not in the xAI model listing. Check \"Xai:Model\" in appsettings.json - continuing anyway.",
