@@ -15,16 +15,16 @@ namespace AiSrt.Workflows
     /// </summary>
     public sealed class TranslationSession : IDisposable
     {
-        /// <summary>
-        /// The setup is created once and reused for every file, and a failed setup is remembered so
-        /// later files fail fast instead of retrying.
-        /// </summary>
         private readonly ILogger _logger;
         private readonly IConfiguration _configuration;
         private readonly TranslationSettings _settings;
         private readonly CostEstimator _costs;
 
         private ProviderChoice _provider;
+        /// <summary>
+        /// The setup is created once and reused for every file, and a failed setup is remembered so
+        /// later files fail fast instead of retrying.
+        /// </summary>
         private TranslatorSetup? _setup;
         private TranslationService? _service;
         private bool _setupFailed;
